@@ -52,7 +52,7 @@ namespace BepInEx.Logging
         readonly string source;
         public static readonly List<string> Written = new List<string>();
         public ManualLogSource(string source) { this.source = source; }
-        public void LogWarning(object data) { string line = "[Warning:" + source + "] " + data; Written.Add(line); Console.WriteLine(line); }
+        public void LogWarning(object data) { string line = "[Warning:" + source + "] " + data; Written.Add(line); System.Console.WriteLine(line); }
     }
 }
 
