@@ -166,7 +166,6 @@ public class ItemDrop : MonoBehaviour
         public GameObject m_dropPrefab;
         public Sprite GetIcon() => m_shared.m_icons.Length > 0 ? m_shared.m_icons[0] : null;
         public float GetWeight() => m_shared.m_weight * m_stack;
-        public ItemData Clone() { var c = (ItemData)MemberwiseClone(); return c; }
     }
 }
 
