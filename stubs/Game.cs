@@ -8,13 +8,6 @@ using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.UI;
 
-public class Rigidbody : Component
-{
-    public Vector3 linearVelocity, angularVelocity;
-    public Quaternion rotation = Quaternion.identity;
-    public bool useGravity = true;
-}
-
 public class VisEquipment : MonoBehaviour { public Transform m_rightHand, m_leftHand; }
 
 public static class Menu { public static bool Visible; public static bool IsVisible() => Visible; }
@@ -52,6 +45,8 @@ public class ZNet : MonoBehaviour
 public class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
+    public readonly List<GameObject> m_prefabs = new List<GameObject>();
+    public GameObject GetPrefab(string name) => m_prefabs.Find(g => g && g.name == name);
     public void Destroy(GameObject go) => UnityEngine.Object.Destroy(go);
 }
 
@@ -76,6 +71,30 @@ public static class ZInput
     public static float GetJoyRTrigger() => JoyRTrigger;
     public static float GetJoyLTrigger() => JoyLTrigger;
 }
+
+/// <summary>The world: one biome, flat ground at a height, and the weather, as the host sets them.</summary>
+public class EnvMan : MonoBehaviour
+{
+    public static EnvMan instance;
+    public bool Wet;
+    public bool IsWet() => Wet;
+}
+
+public static class Heightmap
+{
+    public enum Biome { None, Meadows, Swamp, Mountain, BlackForest, Plains, AshLands, DeepNorth, Ocean, Mistlands }
+    public static Biome Current = Biome.Meadows;
+    public static Biome FindBiome(Vector3 point) => Current;
+}
+
+public class ZoneSystem : MonoBehaviour
+{
+    public static ZoneSystem instance;
+    public float GroundHeight;
+    public float GetGroundHeight(Vector3 p) => GroundHeight;
+}
+
+public class Skills { public enum SkillType { None, Ride = 110 } }
 
 public class Localization
 {
@@ -122,6 +141,9 @@ public class Hud : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateMount(Player player, float dt) => m_mountPanel.SetActive(false);
+
+    void Awake() => m_mountPanel.SetActive(false);
+    void Update() { if (Player.m_localPlayer) UpdateMount(Player.m_localPlayer, Time.deltaTime); }
 }
 
 public class GameCamera : MonoBehaviour
@@ -129,6 +151,16 @@ public class GameCamera : MonoBehaviour
     public static GameCamera instance;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public Vector3 GetCameraBaseOffset(Player player) => player.GetHeadPoint() - player.transform.position;
+
+    public Vector3 Offset;
+    // follows the local player from 4 m behind its base offset
+    void LateUpdate()
+    {
+        Player p = Player.m_localPlayer;
+        if (!p) return;
+        Offset = GetCameraBaseOffset(p);
+        transform.position = p.transform.position + Offset - transform.forward * 4f;
+    }
 }
 
 public class HitData
@@ -147,6 +179,10 @@ public interface Interactable
 public class ItemDrop : MonoBehaviour
 {
     public ItemData m_itemData = new ItemData();
+    /// <summary>The items lying in the world.</summary>
+    public static readonly List<ItemDrop> Instances = new List<ItemDrop>();
+    void Awake() => Instances.Add(this);
+    void OnDestroy() => Instances.Remove(this);
 
     public class ItemData
     {
@@ -218,8 +254,18 @@ public class MonsterAI : BaseAI
     public GameObject GetFollowTarget() => follow;
     public void SetFollowTarget(GameObject go) => follow = go;
     public void MoveTowards(Vector3 dir, bool run) => transform.position += dir * (run ? 7f : 4f) * Time.deltaTime;
+
+    void FixedUpdate() => UpdateAI(Time.deltaTime);
+
+    // the plain part: walk to the follow target
     [MethodImpl(MethodImplOptions.NoInlining)]
-    protected bool UpdateAI(float dt) => true;
+    protected bool UpdateAI(float dt)
+    {
+        Vector3 to = follow ? follow.transform.position - transform.position : Vector3.zero;
+        to.y = 0f;
+        if (to.magnitude > 3f) MoveTowards(to.normalized, false);
+        return true;
+    }
 }
 
 public class Character : MonoBehaviour
@@ -248,12 +294,26 @@ public class Character : MonoBehaviour
 
     protected virtual void OnDestroy() => all.Remove(this);
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    protected void UpdateMotion()
+    /// <summary>The physics step: the motion sets the body's velocity, then gravity and the ground move it.</summary>
+    protected virtual void FixedUpdate()
     {
         float dt = Time.deltaTime;
+        UpdateMotion(dt);
+        Vector3 v = m_body.linearVelocity;
+        if (m_body.useGravity && !m_onGround) v.y -= 20f * dt;
+        Vector3 pos = transform.position + v * dt;
+        float ground = ZoneSystem.instance ? ZoneSystem.instance.GetGroundHeight(pos) : 0f;
+        m_onGround = pos.y <= ground + 0.01f;
+        if (m_onGround) { pos.y = ground; if (v.y < 0f) v.y = 0f; }
+        m_body.linearVelocity = v;
+        transform.position = pos;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    protected void UpdateMotion(float dt)
+    {
         m_currentVel = m_moveDir * (m_run ? 7f : 4f);
-        transform.position += m_currentVel * dt;
+        m_body.linearVelocity = new Vector3(m_currentVel.x, m_body.linearVelocity.y, m_currentVel.z);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -263,7 +323,15 @@ public class Character : MonoBehaviour
     public virtual void Damage(HitData hit) { m_health -= hit.m_damage; if (m_health <= 0f && !m_dead) OnDeath(); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    protected virtual void OnDeath() { m_dead = true; ZNetScene.instance?.Destroy(gameObject); }
+    protected virtual void OnDeath()
+    {
+        m_dead = true;
+        CharacterDrop cd = GetComponent<CharacterDrop>();
+        if (cd)
+            foreach (CharacterDrop.Drop d in cd.m_drops)
+                UnityEngine.Object.Instantiate(d.m_prefab, transform.position, Quaternion.identity).GetComponent<ItemDrop>().m_itemData.m_stack = d.m_amountMin;
+        ZNetScene.instance?.Destroy(gameObject);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual string GetHoverText() => m_name;
@@ -281,6 +349,7 @@ public class Character : MonoBehaviour
     public bool IsTeleporting() => m_teleporting;
     public bool IsOnGround() => m_onGround;
     public float GetHealth() => m_health;
+    public void SetHealth(float health) => m_health = health;
     public BaseAI GetBaseAI() => GetComponent<BaseAI>();
     public Vector3 GetHeadPoint() => transform.position + Vector3.up * 1.8f;
 }
@@ -300,6 +369,11 @@ public class Player : Humanoid
     static readonly List<Player> players = new List<Player>();
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
     public GameObject m_hovering;
+    public float m_eitr = 100f, m_maxCarryWeight = 300f;
+    public float GetEitr() => m_eitr;
+    public void UseEitr(float eitr) => m_eitr = Mathf.Max(0f, m_eitr - eitr);
+    public float GetMaxCarryWeight() => m_maxCarryWeight;
+    public float GetSkillFactor(Skills.SkillType skill) => 0f;
     public static List<Player> GetAllPlayers() => players;
     public override bool IsPlayer() => true;
     public long GetPlayerID() => 1L;

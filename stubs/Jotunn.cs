@@ -28,6 +28,9 @@ namespace Jotunn.Entities
 {
     public class CustomItem
     {
+        // the clones are kept as prefabs, outside the live scene
+        static readonly GameObject Prefabs = new GameObject("JotunnPrefabs") { };
+        static CustomItem() => Prefabs.SetActive(false);
         public GameObject ItemPrefab { get; }
         public ItemDrop ItemDrop { get; }
         public Configs.ItemConfig Config { get; }
@@ -35,7 +38,7 @@ namespace Jotunn.Entities
         public CustomItem(string name, string basePrefabName, Configs.ItemConfig config)
         {
             GameObject source = ObjectDB.instance.GetItemPrefab(basePrefabName);
-            ItemPrefab = UnityEngine.Object.Instantiate(source, Vector3.zero, Quaternion.identity);
+            ItemPrefab = UnityEngine.Object.Instantiate(source, Prefabs.transform);
             ItemPrefab.name = name;
             ItemDrop = ItemPrefab.GetComponent<ItemDrop>();
             ItemDrop.m_itemData.m_dropPrefab = ItemPrefab;
