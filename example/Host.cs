@@ -106,18 +106,17 @@ public sealed class Host : IDisposable
             return b;
         }
         Transform hips = Bone("Hips", visual.transform, new Vector3(0f, 1f, 0f)), spine = Bone("Spine1", hips, new Vector3(0f, 0.3f, 0f));
+        VisEquipment ve = g.AddComponent<VisEquipment>();
         foreach (string side in new[] { "Left", "Right" })
         {
             float x = side == "Left" ? -1f : 1f;
             Bone(side + "Foot", Bone(side + "Leg", Bone(side + "UpLeg", hips, new Vector3(0.1f * x, 0f, 0f)), new Vector3(0f, -0.45f, 0f)), new Vector3(0f, -0.45f, 0f));
             Transform hand = Bone(side + "Hand", Bone(side + "ForeArm", Bone(side + "Arm", spine, new Vector3(0.2f * x, 0.3f, 0f)), new Vector3(0.28f * x, 0f, 0f)), new Vector3(0.25f * x, 0f, 0f));
+            if (side == "Left") ve.m_leftHand = hand; else ve.m_rightHand = hand;
             foreach (string f in new[] { "Index", "Middle", "Ring", "Little", "Thumb" })
                 Bone(side + "Hand" + f + "3", Bone(side + "Hand" + f + "2", Bone(side + "Hand" + f + "1", hand, new Vector3(0.04f * x, 0f, 0f)), new Vector3(0.03f * x, 0f, 0f)), new Vector3(0.02f * x, 0f, 0f));
         }
         g.AddComponent<ZNetView>();
-        VisEquipment ve = g.AddComponent<VisEquipment>();
-        ve.m_rightHand = g.transform.Find("Visual").Find("Hips").Find("Spine1").Find("RightArm").Find("RightForeArm").Find("RightHand");
-        ve.m_leftHand = g.transform.Find("Visual").Find("Hips").Find("Spine1").Find("LeftArm").Find("LeftForeArm").Find("LeftHand");
         Player = g.AddComponent<Player>();
         AccessTools.FieldRefAccess<Character, GameObject>("m_visual")(Player) = visual;
         g.transform.position = at;

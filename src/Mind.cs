@@ -154,13 +154,15 @@ namespace VassouraKvastur
             Diving = Warning = Nervous = false;
             target = foe = null;
             ashT = nervousT = checkT = whimT = moodT = calmT = 0f;
-            State = patience >= 40f ? "st_calm" : "st_impatient";
+            UpdateState();
             Player p = loadedFor;
             if (!p || !Plugin.PersonalityOn.Value) return;
             if (patience < 35f) Falas.Say(p.gameObject, Falas.Cansaco);
             else if (Wet()) Falas.Say(p.gameObject, Falas.Chuva, 180f);
             else if (Heavy(p)) Falas.Say(p.gameObject, Falas.MuitoPeso, 180f);
         }
+
+        private static void UpdateState() => State = patience >= 40f ? "st_calm" : "st_impatient";
 
         internal static void Steer(Player p, ref float target, ref float vert, bool busy)
         {
@@ -282,7 +284,7 @@ namespace VassouraKvastur
             else if (wasWet) Falas.Say(me, Falas.Seco);
             wasWet = wet;
             if (heavy) Falas.Say(me, Falas.MuitoPeso, 180f);
-            if ((moodT += dt) >= Plugin.MoodCheck.Value) { moodT = 0f; State = patience >= 40f ? "st_calm" : "st_impatient"; }
+            if ((moodT += dt) >= Plugin.MoodCheck.Value) { moodT = 0f; UpdateState(); }
             if (target && (target.IsDead() || Time.time > targetUntil)) { target = null; Falas.Say(me, Falas.Ignorando, 30f); }
             if (busy) return;
 

@@ -215,7 +215,6 @@ public class Inventory
     public float GetTotalWeight() { float w = 0f; foreach (var i in items) w += i.GetWeight(); return w; }
     public bool HaveItem(string name, bool matchWorldLevel = true) => items.Exists(i => i.m_shared.m_name == name);
     public ItemDrop.ItemData GetItem(string name, int quality = -1, bool isPrefabName = false) => items.Find(i => i.m_shared.m_name == name);
-    public int CountItems(string name, int quality = -1, bool matchWorldLevel = true) { int n = 0; foreach (var i in items) if (i.m_shared.m_name == name) n += i.m_stack; return n; }
     public bool IsTeleportable() => items.TrueForAll(i => i.m_shared.m_teleportable);
 }
 
@@ -223,9 +222,7 @@ public class ObjectDB : MonoBehaviour
 {
     public static ObjectDB instance;
     public readonly List<GameObject> m_items = new List<GameObject>();
-    public readonly List<(GameObject item, Jotunn.Configs.ItemConfig recipe)> Recipes = new List<(GameObject, Jotunn.Configs.ItemConfig)>();
     public GameObject GetItemPrefab(string name) => m_items.Find(g => g && g.name == name);
-    internal void Register(GameObject item, Jotunn.Configs.ItemConfig recipe) { m_items.Add(item); Recipes.Add((item, recipe)); }
 }
 
 public class CharacterDrop : MonoBehaviour

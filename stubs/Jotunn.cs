@@ -73,7 +73,7 @@ namespace Jotunn.Managers
         public bool AddItem(Entities.CustomItem item)
         {
             Items.Add(item);
-            ObjectDB.instance.Register(item.ItemPrefab, item.Config);
+            ObjectDB.instance.m_items.Add(item.ItemPrefab);
             return true;
         }
     }
