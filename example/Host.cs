@@ -222,13 +222,14 @@ public sealed class Host : IDisposable
             case "attack": // the player strikes the companion
                 foreach (Character c in Companions.ToList()) c.Damage(new HitData { m_damage = N(1, 10f), m_attacker = Player });
                 break;
+            case "kill": Enemy.Damage(new HitData { m_damage = Enemy.GetHealth(), m_attacker = Player }); break;
             case "drop": // the named items leave the inventory
                 Player.GetInventory().GetAllItems().RemoveAll(i => i.m_dropPrefab && i.m_dropPrefab.name == a[1]);
                 break;
             case "pickup": // everything lying in the world goes to the inventory
                 foreach (ItemDrop d in ItemDrop.Instances.ToList())
                 {
-                    Player.GetInventory().AddItem(new ItemDrop.ItemData { m_shared = d.m_itemData.m_shared, m_dropPrefab = d.m_itemData.m_dropPrefab, m_durability = d.m_itemData.m_durability, m_stack = d.m_itemData.m_stack });
+                    Player.GetInventory().AddItem(new ItemDrop.ItemData { m_shared = d.m_itemData.m_shared, m_dropPrefab = ObjectDB.instance.GetItemPrefab(d.name.Replace("(Clone)", "")), m_durability = d.m_itemData.m_durability, m_stack = d.m_itemData.m_stack });
                     ZNetScene.instance.Destroy(d.gameObject);
                 }
                 break;

@@ -93,7 +93,7 @@ namespace VassouraKvastur
                 if (!p.m_customData.ContainsKey(OldKeys[i, 1])) p.m_customData[OldKeys[i, 1]] = v;
                 p.m_customData.Remove(OldKeys[i, 0]);
             }
-            // the old item becomes the current broom and keeps its durability (her health)
+            // the old item becomes the current broom; its durability follows her saved health
             GameObject prefab = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(Plugin.ItemName) : null;
             if (!prefab) return;
             foreach (ItemDrop.ItemData item in p.GetInventory().GetAllItems())

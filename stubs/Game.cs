@@ -5,6 +5,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -107,14 +108,13 @@ public class Localization
         d[key] = value;
     }
     public string GetSelectedLanguage() => Language;
-    public string Localize(string text)
+    // replaces each $token in the text with its word, in the selected language or English
+    public string Localize(string text) => text == null ? null : Regex.Replace(text, @"\$(\w+)", m =>
     {
-        if (string.IsNullOrEmpty(text) || text[0] != '$') return text;
-        string key = text.Substring(1);
         foreach (string lang in new[] { Language, "English" })
-            if (words.TryGetValue(lang, out var d) && d.TryGetValue(key, out string w)) return w;
-        return text;
-    }
+            if (words.TryGetValue(lang, out var d) && d.TryGetValue(m.Groups[1].Value, out string w)) return w;
+        return m.Value;
+    });
 }
 
 public class Chat : MonoBehaviour
@@ -181,12 +181,15 @@ public class ItemDrop : MonoBehaviour
     public ItemData m_itemData = new ItemData();
     /// <summary>The items lying in the world.</summary>
     public static readonly List<ItemDrop> Instances = new List<ItemDrop>();
-    void Awake() => Instances.Add(this);
+    // a new drop lies in the world at full durability
+    void Awake() { Instances.Add(this); m_itemData.m_durability = m_itemData.m_shared.m_maxDurability; }
     void OnDestroy() => Instances.Remove(this);
 
+    [Serializable]
     public class ItemData
     {
         public enum ItemType { None, Material, Consumable, OneHandedWeapon, Misc = 16, Trophy = 13 }
+        [Serializable]
         public class SharedData
         {
             public string m_name = "", m_description = "";
@@ -242,7 +245,8 @@ public class BaseAI : MonoBehaviour
     public enum AggravatedReason { Damage, Building, Theif }
     public bool Aggravated;
     public void SetAggravated(bool aggro, AggravatedReason reason) => Aggravated = aggro;
-    public static bool IsEnemy(Character a, Character b) => a.IsPlayer() != b.IsPlayer() && !a.IsTamed() && !b.IsTamed();
+    // two sides: players with their tamed creatures, and the wild
+    public static bool IsEnemy(Character a, Character b) => (a.IsPlayer() || a.IsTamed()) != (b.IsPlayer() || b.IsTamed());
 }
 
 public class MonsterAI : BaseAI
