@@ -274,8 +274,9 @@ public sealed class Host : IDisposable
 
     public void Dispose()
     {
+        Engine.Reset(); // the game quits: every object goes, the patches still applied
         new Harmony(VassouraKvastur.Plugin.Id).UnpatchAll(VassouraKvastur.Plugin.Id);
-        Engine.Reset();
         Player.m_localPlayer = null;
+        Localization.instance.Language = "English";
     }
 }

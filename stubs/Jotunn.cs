@@ -29,8 +29,15 @@ namespace Jotunn.Entities
     public class CustomItem
     {
         // the clones are kept as prefabs, outside the live scene
-        static readonly GameObject Prefabs = new GameObject("JotunnPrefabs") { };
-        static CustomItem() => Prefabs.SetActive(false);
+        static GameObject prefabs;
+        static Transform Prefabs
+        {
+            get
+            {
+                if (!prefabs) { prefabs = new GameObject("JotunnPrefabs"); prefabs.SetActive(false); }
+                return prefabs.transform;
+            }
+        }
         public GameObject ItemPrefab { get; }
         public ItemDrop ItemDrop { get; }
         public Configs.ItemConfig Config { get; }
@@ -38,7 +45,7 @@ namespace Jotunn.Entities
         public CustomItem(string name, string basePrefabName, Configs.ItemConfig config)
         {
             GameObject source = ObjectDB.instance.GetItemPrefab(basePrefabName);
-            ItemPrefab = UnityEngine.Object.Instantiate(source, Prefabs.transform);
+            ItemPrefab = UnityEngine.Object.Instantiate(source, Prefabs);
             ItemPrefab.name = name;
             ItemDrop = ItemPrefab.GetComponent<ItemDrop>();
             ItemDrop.m_itemData.m_dropPrefab = ItemPrefab;

@@ -3,6 +3,7 @@ using System;
 using System.IO;
 using System.Linq;
 using HarmonyLib;
+using UnityEngine;
 using VassouraKvastur;
 using Xunit;
 
@@ -12,7 +13,7 @@ public sealed class JobTests : IDisposable
 {
     readonly string dir = Path.Combine(Path.GetTempPath(), "kvastur-test-" + Guid.NewGuid().ToString("N"));
     readonly StringWriter output = new StringWriter();
-    readonly Host host;
+    Host host;
 
     public JobTests()
     {
@@ -23,9 +24,22 @@ public sealed class JobTests : IDisposable
         File.WriteAllText(Path.Combine(dir, "cache", "kvasturbroom-fixed.cfg"), "[Visual]\nLength = 2.5\n");
         UnityEngine.Random.InitState(1);
         host = new Host(dir, output);
+        Time.time += 3600f; // a later session: the cooldowns of earlier tests have run out
+        Plugin.NoMoodChance.Value = Plugin.WhimChance.Value = 0f; // no off days or whims unless a test asks
     }
 
     public void Dispose() { host.Dispose(); Directory.Delete(dir, true); }
+
+    // runs script lines through the host and gives what they printed
+    string Run(params string[] lines)
+    {
+        output.GetStringBuilder().Clear();
+        foreach (string line in lines) host.Run(line);
+        return output.ToString();
+    }
+
+    bool Riding => VassouraKvastur.Broom.Riding;
+    float Height => host.Player.transform.position.y;
 
     [Fact]
     public void PluginLoadWritesConfigReadsVisualFileAndPatches()
@@ -36,5 +50,134 @@ public sealed class JobTests : IDisposable
         Assert.DoesNotContain("Gone", main);
         Assert.Equal(2.5f, Plugin.BroomLength.Value);
         Assert.Contains(new Harmony(Plugin.Id).GetPatchedMethods(), m => m.Name == "UpdateMotion");
+    }
+
+    [Fact]
+    public void RegistersTheBroomItemWithItsRecipe()
+    {
+        var item = Jotunn.Managers.ItemManager.Instance.Items.Last(i => i.ItemPrefab.name == Plugin.ItemName);
+        Assert.Same(item.ItemPrefab, ObjectDB.instance.GetItemPrefab(Plugin.ItemName));
+        Assert.Equal(new[] { "Eitr:10", "TrophyKvastur:1", "Ectoplasm:5" }, item.Config.Requirements.Select(r => r.Item + ":" + r.Amount));
+        Assert.Contains("Kvastur Broom", Run("give broom"));
+    }
+
+    [Fact]
+    public void UsingTheItemMountsAndLandsAndTheDismountKeyLands()
+    {
+        Run("give broom", "use broom", "wait 2");
+        Assert.True(Riding);
+        Assert.True(Height > 1f);
+        Run("use broom"); // in the air: she lands first
+        Assert.True(Riding && VassouraKvastur.Broom.Landing);
+        Run("use broom"); // a second use jumps off
+        Assert.False(Riding);
+        Run("wait 2", "use broom", "wait 2", "key E", "wait 5");
+        Assert.False(Riding);
+        Assert.Equal(0f, Height);
+    }
+
+    [Fact]
+    public void FlightRunsClimbsAndLands()
+    {
+        Run("give broom", "use broom", "wait 2", "hold W", "hold Space", "wait 3", "release Space");
+        float climbed = Height;
+        Assert.True(climbed > 10f);
+        Run("hold LeftShift", "wait 3");
+        Assert.True(host.Player.GetComponent<Rigidbody>().linearVelocity.magnitude > Plugin.Speed.Value + 1f);
+        Assert.True(host.Player.transform.position.z > 30f);
+        Run("release", "hold Z", "wait 1");
+        Assert.True(Height < climbed);
+    }
+
+    [Fact]
+    public void MindSpendsStaminaAndEitrWhileFlying()
+    {
+        Run("give broom", "use broom", "hold Space", "wait 2", "release", "hold W", "hold LeftShift", "wait 10");
+        Assert.True(Mind.Stamina < Plugin.KvStaminaMax.Value);
+        Assert.True(host.Player.GetEitr() < 95f);
+        Run("eitr 0", "wait 3");
+        Assert.False(Riding);
+    }
+
+    [Fact]
+    public void StoredSheRestsAndHerHealthIsTheItemsDurability()
+    {
+        Run("give broom", "wait 1", "durability 300", "wait 1");
+        Assert.True(Mind.Health > 300f && Mind.Health < 301f);
+        Assert.InRange(host.Broom.m_durability - Mind.Health, -0.5f, 0.5f);
+        Run("wait 10");
+        Assert.True(host.Broom.m_durability > 304f);
+    }
+
+    [Fact]
+    public void OldSaveMigratesAndTheRideResumesOnSpawn()
+    {
+        Run("give old 300", "custom vassoura_paciencia 20", "custom vassoura_montada 1", "relog");
+        Assert.True(Riding);
+        Assert.Equal("20", host.Player.m_customData["kvasturbroom_patience"]);
+        Assert.DoesNotContain("vassoura_paciencia", host.Player.m_customData.Keys);
+        Assert.Equal(Plugin.ItemName, host.Broom.m_dropPrefab.name);
+        Assert.Equal("st_impatient", Mind.State);
+    }
+
+    [Fact]
+    public void BubblesSpeakPortugueseWithCooldowns()
+    {
+        string said = Run("lang pt", "give broom", "load 400", "use broom");
+        Assert.Contains("bubble Kvastur: \"Você precisa é de um Megingjord, não de mim.\"", said);
+        Assert.DoesNotContain("bubble", Run("wait 5", "use broom")); // 10 s for this line
+        Assert.Contains("bubble", Run("wait 6", "use broom"));
+    }
+
+    [Fact]
+    public void MountHudShowsHerBarsAndMoodWhileRiding()
+    {
+        Run("give broom", "wait 1", "durability 350", "wait 1", "use broom", "wait 1");
+        Hud h = Hud.instance;
+        Assert.True(h.m_mountPanel.activeSelf);
+        Assert.Equal("Kvastur (Calm )", h.m_mountNameText.text);
+        Assert.Equal(0.5f, h.m_mountHealthBarFast.Value, 2);
+        Assert.Equal("240", h.m_mountStaminaText.text);
+    }
+
+    [Fact]
+    public void BroomVisualShowsWithTheRidingPose()
+    {
+        Run("give broom", "use broom", "wait 2");
+        Assert.Contains(host.Player.GetComponentsInChildren<Transform>(false), t => t.name == "KvasturBroom_visual");
+        Assert.True(host.Player.GetComponent<ZSyncAnimation>().Bools[Plugin.SitAnimation.Value]);
+        Run("key E", "wait 5");
+        Assert.DoesNotContain(host.Player.GetComponentsInChildren<Transform>(false), t => t.name == "KvasturBroom_visual");
+        Assert.False(host.Player.GetComponent<ZSyncAnimation>().Bools[Plugin.SitAnimation.Value]);
+    }
+
+    [Fact]
+    public void CompanionFightsForYouAndCalmsBackIntoTheItem()
+    {
+        Run("give broom", "use broom", "hold W", "wait 1", "release", "enemy Greyling 10", "hit 20", "wait 6");
+        Assert.False(Riding);
+        Assert.Null(host.Broom);
+        Ally ally = host.Companions.Single().GetComponent<Ally>();
+        Assert.True(ally.IsAlly);
+        Assert.Contains("Busy", host.Companions.Single().GetHoverText());
+        Run("wait 10");
+        Assert.Single(host.Companions); // an enemy is near: she stays
+        Run("kill", "wait 8");
+        Assert.Empty(host.Companions);
+        Assert.Equal(Plugin.ItemName, ItemDrop.Instances.Single().name.Replace("(Clone)", ""));
+    }
+
+    [Fact]
+    public void RidingMovesTheCameraAndBlocksJumpAndAttacks()
+    {
+        Run("wait 1");
+        Assert.Equal(1.8f, GameCamera.instance.Offset.y, 2);
+        host.Player.SetControls(Vector3.zero, false, false, false, false, false, false, true, false, false, false, false);
+        Assert.Equal(8f, host.Player.GetComponent<Rigidbody>().linearVelocity.y);
+        Run("wait 2", "give broom", "use broom");
+        host.Player.SetControls(Vector3.zero, false, false, false, false, false, false, true, false, false, false, false);
+        Assert.NotEqual(8f, host.Player.GetComponent<Rigidbody>().linearVelocity.y);
+        Run("wait 2");
+        Assert.Equal(2.1f, GameCamera.instance.Offset.y, 2);
     }
 }
