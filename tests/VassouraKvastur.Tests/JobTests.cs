@@ -7,40 +7,8 @@ using UnityEngine;
 using VassouraKvastur;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
-public sealed class JobTests : IDisposable
+public sealed class JobTests : HostTest
 {
-    readonly string dir = Path.Combine(Path.GetTempPath(), "kvastur-test-" + Guid.NewGuid().ToString("N"));
-    readonly StringWriter output = new StringWriter();
-    Host host;
-
-    public JobTests()
-    {
-        // a user's files from before: an orphaned key in the main file, a changed visual value
-        Directory.CreateDirectory(Path.Combine(dir, "config"));
-        Directory.CreateDirectory(Path.Combine(dir, "cache"));
-        File.WriteAllText(Path.Combine(dir, "config", Plugin.Id + ".cfg"), "[Kvastur]\nGone = 1\n");
-        File.WriteAllText(Path.Combine(dir, "cache", "kvasturbroom-fixed.cfg"), "[Visual]\nLength = 2.5\n");
-        UnityEngine.Random.InitState(1);
-        host = new Host(dir, output);
-        Time.time += 3600f; // a later session: the cooldowns of earlier tests have run out
-        Plugin.NoMoodChance.Value = Plugin.WhimChance.Value = 0f; // no off days or whims unless a test asks
-    }
-
-    public void Dispose() { host.Dispose(); Directory.Delete(dir, true); }
-
-    // runs script lines through the host and gives what they printed
-    string Run(params string[] lines)
-    {
-        output.GetStringBuilder().Clear();
-        foreach (string line in lines) host.Run(line);
-        return output.ToString();
-    }
-
-    bool Riding => VassouraKvastur.Broom.Riding;
-    float Height => host.Player.transform.position.y;
-
     [Fact]
     public void PluginLoadWritesConfigReadsVisualFileAndPatches()
     {
