@@ -331,7 +331,7 @@ namespace VassouraKvastur
                 : (Mind.Diving || Mind.Warning || Mind.Nervous) ? "st_nervous"
                 : Mind.Exhausted ? "st_exhausted"
                 : Mind.State);
-            h.m_mountNameText.text = Localization.instance.Localize("$enemy_kvastur") + " (" + state + " )";
+            h.m_mountNameText.text = Localization.instance.Localize("$enemy_kvastur") + " (" + state + ")";
         }
     }
 

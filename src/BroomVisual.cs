@@ -239,6 +239,8 @@ internal sealed class BroomVisual : MonoBehaviour
         {
             // crisp real values from the equation, not the estimator
             yawRate = Broom.YawRate; fwdSpeed = Broom.FwdSpeed; vSpeed = Broom.VSpeed;
+            // keeps the estimator's sample current, so it starts from here when the ride ends
+            lastPos = transform.position; lastYaw = transform.eulerAngles.y; acc = 0f;
         }
         else
         {

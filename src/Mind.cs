@@ -206,6 +206,7 @@ namespace VassouraKvastur
         internal static void Tick(Player p, float dt, float fwdSpeed, float vSpeed, float move1, float vert, bool busy)
         {
             EnsureLoaded(p);
+            if ((saveT += dt) >= 5f) { saveT = 0f; Save(p); }
             GameObject me = p.gameObject;
             bool wet = Wet(), heavy = Heavy(p);
             Heightmap.Biome biome = Biome(p);
@@ -320,7 +321,6 @@ namespace VassouraKvastur
                 if (calm && UnityEngine.Random.value < Plugin.CalmChance.Value) Falas.Say(me, Falas.Calma);
                 else if (UnityEngine.Random.value < 0.05f) Falas.Say(me, Falas.Rara, 600f);
             }
-            if ((saveT += dt) >= 5f) { saveT = 0f; Save(p); }
         }
 
         private static void StartWarning(GameObject me, bool leaves)

@@ -86,6 +86,11 @@ public sealed class JobTests : HostTest
         Assert.DoesNotContain("vassoura_paciencia", host.Player.m_customData.Keys);
         Assert.Equal(Plugin.ItemName, host.Broom.m_dropPrefab.name);
         Assert.Equal("st_impatient", Mind.State);
+        // a relog in flight keeps what the flight spent, with the personality off too
+        Plugin.PersonalityOn.Value = false;
+        Run("hold W", "hold LeftShift", "wait 12", "release", "relog");
+        Assert.True(Riding);
+        Assert.True(Mind.Stamina < Plugin.KvStaminaMax.Value - 20f);
     }
 
     [Fact]
@@ -103,7 +108,7 @@ public sealed class JobTests : HostTest
         Run("give broom", "wait 1", "durability 350", "wait 1", "use broom", "wait 1");
         Hud h = Hud.instance;
         Assert.True(h.m_mountPanel.activeSelf);
-        Assert.Equal("Kvastur (Calm )", h.m_mountNameText.text);
+        Assert.Equal("Kvastur (Calm)", h.m_mountNameText.text);
         Assert.Equal(0.5f, h.m_mountHealthBarFast.Value, 2);
         Assert.Equal("240", h.m_mountStaminaText.text);
     }
@@ -117,6 +122,10 @@ public sealed class JobTests : HostTest
         Run("key E", "wait 5");
         Assert.DoesNotContain(host.Player.GetComponentsInChildren<Transform>(false), t => t.name == "KvasturBroom_visual");
         Assert.False(host.Player.GetComponent<ZSyncAnimation>().Bools[Plugin.SitAnimation.Value]);
+        // jumping off: the cape wind follows her last speed, not the whole flight's distance
+        Run("use broom", "hold W", "hold LeftShift", "wait 5", "release", "wait 2.02", "use broom", "use broom");
+        var wind = host.Player.GetComponentsInChildren<MagicaCloth2.MagicaWindZone>(true).Single();
+        for (int i = 0; i < 5; i++) { Engine.Step(0.02f); Assert.True(wind.main < Plugin.RunSpeed.Value + 1f); }
     }
 
     [Fact]
