@@ -123,6 +123,7 @@ public sealed class JobTests : HostTest
         Assert.DoesNotContain(host.Player.GetComponentsInChildren<Transform>(false), t => t.name == "KvasturBroom_visual");
         Assert.False(host.Player.GetComponent<ZSyncAnimation>().Bools[Plugin.SitAnimation.Value]);
         // jumping off: the cape wind follows her last speed, not the whole flight's distance
+        // ("wait 2.02" puts the jump between two 0.1 s reads of the riding flag, so the cape still blows)
         Run("use broom", "hold W", "hold LeftShift", "wait 5", "release", "wait 2.02", "use broom", "use broom");
         var wind = host.Player.GetComponentsInChildren<MagicaCloth2.MagicaWindZone>(true).Single();
         for (int i = 0; i < 5; i++) { Engine.Step(0.02f); Assert.True(wind.main < Plugin.RunSpeed.Value + 1f); }
