@@ -161,7 +161,7 @@ namespace VassouraKvastur
         {
             // Spawned 0.6 above the companion with a random yaw; if the prefab is missing, no item
             // appears but the companion is still despawned.
-            GameObject broom = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab("KvasturBroom") : null;
+            GameObject broom = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(Plugin.ItemName) : null;
             if (broom)
                 Instantiate(broom, transform.position + Vector3.up * 0.6f, Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f));
 
@@ -314,7 +314,7 @@ namespace VassouraKvastur
             // The icon is cached in a static field and looked up only until a lookup succeeds.
             if (!icon)
             {
-                GameObject prefab = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab("KvasturBroom") : null;
+                GameObject prefab = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(Plugin.ItemName) : null;
                 ItemDrop id = prefab ? prefab.GetComponent<ItemDrop>() : null;
                 if (id) icon = id.m_itemData.GetIcon();
             }

@@ -65,7 +65,7 @@ namespace VassouraKvastur
         /// </summary>
         internal static void Resume(Player p)
         {
-            if (Riding || !p || !p.GetInventory().HaveItem("$item_kvasturbroom", true)) return;
+            if (Riding || !p || !p.GetInventory().HaveItem(Plugin.ItemToken, true)) return;
             Mind.EnsureLoaded(p);
             Mind.OnMount();
             Riding = true;
@@ -133,7 +133,7 @@ namespace VassouraKvastur
         internal static void Fly(Player p, float dt)
         {
             if (p.IsDead() || p.IsAttached() || p.IsTeleporting()
-                || !p.GetInventory().HaveItem("$item_kvasturbroom", true))
+                || !p.GetInventory().HaveItem(Plugin.ItemToken, true))
             {
                 // If the broom is lost or the player dies, is attached or teleports, flight ends
                 // at once when grounded or dead; otherwise a forced landing starts.
@@ -321,7 +321,7 @@ namespace VassouraKvastur
         {
             // Using the broom toggles flight instead of the normal item use; other items and other
             // humanoids pass through.
-            if (item == null || item.m_shared.m_name != "$item_kvasturbroom" || __instance != Player.m_localPlayer) return true;
+            if (item == null || item.m_shared.m_name != Plugin.ItemToken || __instance != Player.m_localPlayer) return true;
             Broom.Toggle((Player)__instance);
             return false;
         }

@@ -675,7 +675,7 @@ internal sealed class BroomVisual : MonoBehaviour
         {
             next = Time.time + 0.1f;
             var zdo = nview ? nview.GetZDO() : null;
-            bool r = zdo != null && zdo.GetBool("vk_riding");
+            bool r = zdo != null && zdo.GetBool(Broom.ZdoKey);
             // A change of riding restarts the blend timer and clears the cached grip signs.
             if (r != riding)
             {

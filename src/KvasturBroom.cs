@@ -41,7 +41,7 @@ namespace VassouraKvastur
             Mind.MigrateKeys(__instance);
             // Only the exact string "1" resumes the ride. A missing key or any other stored value
             // leaves the player on foot.
-            if (__instance.m_customData.TryGetValue("kvasturbroom_mounted", out string mounted) && mounted == "1")
+            if (__instance.m_customData.TryGetValue(Broom.MountedKey, out string mounted) && mounted == "1")
                 Broom.Resume(__instance);
         }
     }
