@@ -155,19 +155,19 @@ namespace VassouraKvastur
             bool gathering = MountT < GrabTime && !Landing;
             bool flourish = !gathering && MountT < TakeoffTime + GrabTime && !Landing;
 
-            float move1 = 0f;
-            float move2 = 0f;
+            float moveFwd = 0f;
+            float moveSide = 0f;
             float desiredHeading = Heading;
             Transform cam = GameCamera.instance ? GameCamera.instance.transform : null;
             if (cam && input)
             {
-                // Move input is split along the flattened camera forward (move1) and its
-                // right-hand side (move2), so steering is relative to the camera.
+                // Move input is split along the flattened camera forward (moveFwd) and its
+                // right-hand side (moveSide), so steering is relative to the camera.
                 Vector3 fwd = Vector3.ProjectOnPlane(cam.forward, Vector3.up).normalized;
                 Vector3 right = Vector3.Cross(Vector3.up, fwd);
                 Vector3 desired = fMoveDir(p);
-                move1 = Vector3.Dot(desired, fwd);
-                move2 = Vector3.Dot(desired, right);
+                moveFwd = Vector3.Dot(desired, fwd);
+                moveSide = Vector3.Dot(desired, right);
                 desiredHeading = Quaternion.LookRotation(fwd).eulerAngles.y;
             }
 
@@ -187,7 +187,7 @@ namespace VassouraKvastur
                     // Example: rt 0.8 and lt 0.2 give vert 0.6.
                     if (rt > 0.15f || lt > 0.15f) vert = Mathf.Clamp(rt - lt, -1f, 1f);
                 }
-                if (vert == 0f && Plugin.CameraClimb.Value && cam && move1 > 0.1f)
+                if (vert == 0f && Plugin.CameraClimb.Value && cam && moveFwd > 0.1f)
                 {
                     // Pitch is positive when looking down. With a dead zone of 10, looking up 30
                     // degrees gives pitch -30 and vert -(-30+10)/25 = 0.8. This applies only while
@@ -197,13 +197,13 @@ namespace VassouraKvastur
                     if (Mathf.Abs(pitch) > dz) vert = Mathf.Clamp(-(pitch - Mathf.Sign(pitch) * dz) / 25f, -1f, 1f);
                 }
             }
-            if (gathering) { move1 = 0; move2 = 0; }
+            if (gathering) { moveFwd = 0; moveSide = 0; }
 
             float runSpeed = run ? Plugin.RunSpeed.Value : Plugin.Speed.Value;
             // Forward input scales the run or walk speed. Backward input runs at 35% of Speed, so
-            // move1 -1 with Speed 10 gives -3.5. Input within ±0.1 targets 0.
-            float target = move1 > 0.1f ? runSpeed * move1
-                         : move1 < -0.1f ? Plugin.Speed.Value * 0.35f * move1
+            // moveFwd -1 with Speed 10 gives -3.5. Input within ±0.1 targets 0.
+            float target = moveFwd > 0.1f ? runSpeed * moveFwd
+                         : moveFwd < -0.1f ? Plugin.Speed.Value * 0.35f * moveFwd
                          : 0f;
             if (Landing) target = Mathf.Min(target, Plugin.Speed.Value * 0.5f);
             // During the flourish the target ramps linearly from 0 to full over TakeoffTime.
@@ -220,17 +220,17 @@ namespace VassouraKvastur
 
             float speedFactor = Mathf.Clamp01(Mathf.Abs(FwdSpeed) / Plugin.RunSpeed.Value);
             float turn = Mathf.Lerp(Plugin.TurnRateSlow.Value, Plugin.TurnRateFast.Value, speedFactor);
-            float heading = move2 * turn;
+            float wantYawRate = moveSide * turn;
             // With no sideways input, the rider turns toward the camera yaw at 2.5 times the angle
             // gap, clamped to turn. A 20 degree gap with turn 90 gives 50 degrees per second.
-            if (Plugin.FollowCamera.Value && Mathf.Abs(move2) < 0.1f)
-                heading = Mathf.Clamp(Mathf.DeltaAngle(Heading, desiredHeading) * 2.5f, -turn, turn);
-            heading = Mind.TurnBias(heading, turn, Heading, p.transform.position);
+            if (Plugin.FollowCamera.Value && Mathf.Abs(moveSide) < 0.1f)
+                wantYawRate = Mathf.Clamp(Mathf.DeltaAngle(Heading, desiredHeading) * 2.5f, -turn, turn);
+            wantYawRate = Mind.TurnBias(wantYawRate, turn, Heading, p.transform.position);
             if (Mind.Warning)
-                heading += Mathf.Sin(Time.time * 9f) * turn * 0.8f;
+                wantYawRate += Mathf.Sin(Time.time * 9f) * turn * 0.8f;
             // Yaw rate eases toward the wanted rate at 3×turn per second, so heading changes
             // smoothly.
-            YawRate = Mathf.MoveTowards(YawRate, heading, turn * 3f * dt);
+            YawRate = Mathf.MoveTowards(YawRate, wantYawRate, turn * 3f * dt);
             Heading += YawRate * dt;
 
             float speed = Mathf.Abs(FwdSpeed);
@@ -285,7 +285,7 @@ namespace VassouraKvastur
             }
             // The original UpdateMotion is skipped, so eye rotation is updated here.
             mEye.Invoke(p, null);
-            Mind.Tick(p, dt, FwdSpeed, VSpeed, move1, vert, gathering || flourish || Landing);
+            Mind.Tick(p, dt, FwdSpeed, VSpeed, moveFwd, vert, gathering || flourish || Landing);
         }
     }
 

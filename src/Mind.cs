@@ -174,12 +174,12 @@ namespace VassouraKvastur
         }
 
         // distracted, she pulls toward the enemy
-        internal static float TurnBias(float heading, float turn, float Heading, Vector3 pos)
+        internal static float TurnBias(float yawRate, float turn, float heading, Vector3 pos)
         {
-            if (!target) return heading;
+            if (!target) return yawRate;
             Vector3 to = target.transform.position - pos;
             float bearing = Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg;
-            return heading + Mathf.Clamp(Mathf.DeltaAngle(Heading, bearing) * 2f, -turn, turn) * 0.6f;
+            return yawRate + Mathf.Clamp(Mathf.DeltaAngle(heading, bearing) * 2f, -turn, turn) * 0.6f;
         }
 
         private static Character Nearest(Player p, out float dist)
@@ -203,7 +203,7 @@ namespace VassouraKvastur
             if (stamina > 0.1f * max) exhausted = false;
         }
 
-        internal static void Tick(Player p, float dt, float fwdSpeed, float vSpeed, float move1, float vert, bool busy)
+        internal static void Tick(Player p, float dt, float fwdSpeed, float vSpeed, float moveFwd, float vert, bool busy)
         {
             EnsureLoaded(p);
             if ((saveT += dt) >= 5f) { saveT = 0f; Save(p); }
@@ -258,7 +258,7 @@ namespace VassouraKvastur
 
             // paciência: o esforço cansa mais que o tempo; na chuva ela não perde
             float loss = wet ? 0f : Plugin.MoodRideDrain.Value * dt + Plugin.MoodPerStamina.Value * spent + (heavy ? Plugin.HeavyMoodDrain.Value * dt : 0f);
-            if (Exhausted && (move1 > 0.1f || vert > 0.1f)) { loss += Plugin.MoodAbuseDrain.Value * dt; Falas.Say(me, Falas.Forcando, 30f); }
+            if (Exhausted && (moveFwd > 0.1f || vert > 0.1f)) { loss += Plugin.MoodAbuseDrain.Value * dt; Falas.Say(me, Falas.Forcando, 30f); }
             if (Nervous)
             {
                 loss += Plugin.NervousMoodDrain.Value * dt;
