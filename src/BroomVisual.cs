@@ -63,7 +63,7 @@ internal sealed class BroomVisual : MonoBehaviour
     /// <summary>
     /// Time.time of the next ZDO poll, spaced 0.1 s apart.
     /// </summary>
-    private float next;
+    private float nextPoll;
     private bool riding;
     private float sweepUntil;
 
@@ -75,9 +75,9 @@ internal sealed class BroomVisual : MonoBehaviour
     /// </summary>
     private Vector3 lastPos, estVel;
     /// <summary>
-    /// acc sums dt between samples; bank and pitch are smoothed angles in degrees.
+    /// sinceSample sums dt between samples; bank and pitch are smoothed angles in degrees.
     /// </summary>
-    private float lastYaw, bank, pitch, acc, estYaw;
+    private float lastYaw, bank, pitch, sinceSample, estYawRate;
 
     // real arm bones
     private Animator anim;
@@ -111,11 +111,11 @@ internal sealed class BroomVisual : MonoBehaviour
         foreach (string nm in new[] { "SpearFlint", "SpearBronze", "SpearElderbark", "Torch", "Club" })
         {
             var p = ObjectDB.instance.GetItemPrefab(nm);
-            var atch = p ? p.transform.Find("attach") : null;
-            if (!atch) continue;
+            var attach = p ? p.transform.Find("attach") : null;
+            if (!attach) continue;
             Bounds b = new Bounds();
             bool any = false;
-            foreach (var mf in atch.GetComponentsInChildren<MeshFilter>(true))
+            foreach (var mf in attach.GetComponentsInChildren<MeshFilter>(true))
             {
                 if (!mf.sharedMesh) continue;
                 var mb = mf.sharedMesh.bounds;
@@ -125,7 +125,7 @@ internal sealed class BroomVisual : MonoBehaviour
                     var c = mb.center + Vector3.Scale(mb.extents,
                         new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1));
                     var wp = mf.transform.TransformPoint(c);
-                    var lp = atch.InverseTransformPoint(wp);
+                    var lp = attach.InverseTransformPoint(wp);
                     if (!any) { b = new Bounds(lp, Vector3.zero); any = true; }
                     else b.Encapsulate(lp);
                 }
@@ -200,8 +200,8 @@ internal sealed class BroomVisual : MonoBehaviour
         foreR = B(HumanBodyBones.RightLowerArm, "RightForeArm");
         handR = B(HumanBodyBones.RightHand, "RightHand");
 
-        fingersL = Fingers("Left", true);
-        fingersR = Fingers("Right", false);
+        fingersL = Fingers("Left");
+        fingersR = Fingers("Right");
 
         var ve = GetComponent<VisEquipment>();
         if (ve) { attachR = ve.m_rightHand; attachL = ve.m_leftHand; }
@@ -240,50 +240,49 @@ internal sealed class BroomVisual : MonoBehaviour
             // crisp real values from the equation, not the estimator
             yawRate = Broom.YawRate; fwdSpeed = Broom.FwdSpeed; vSpeed = Broom.VSpeed;
             // keeps the estimator's sample current, so it starts from here when the ride ends
-            lastPos = transform.position; lastYaw = transform.eulerAngles.y; acc = 0f;
+            lastPos = transform.position; lastYaw = transform.eulerAngles.y; sinceSample = 0f;
         }
         else
         {
             // observed pose for everyone else (and the owner on landing/sweep)
-            acc += dt;
+            sinceSample += dt;
             // Resamples after movement or after 0.3 s, so a remote rider that stopped decays to
-            // zero velocity. Example: 1.2 m moved over an acc of 0.1 s gives 12 m/s.
-            if ((transform.position - lastPos).sqrMagnitude > 1e-6f || acc > 0.3f)
+            // zero velocity. Example: 1.2 m moved in 0.1 s since the last sample gives 12 m/s.
+            if ((transform.position - lastPos).sqrMagnitude > 1e-6f || sinceSample > 0.3f)
             {
-                estVel = (transform.position - lastPos) / acc;
-                estYaw = Mathf.DeltaAngle(lastYaw, transform.eulerAngles.y) / acc;
+                estVel = (transform.position - lastPos) / sinceSample;
+                estYawRate = Mathf.DeltaAngle(lastYaw, transform.eulerAngles.y) / sinceSample;
                 lastPos = transform.position;
                 lastYaw = transform.eulerAngles.y;
-                acc = 0f;
+                sinceSample = 0f;
             }
-            yawRate = estYaw;
+            yawRate = estYawRate;
             fwdSpeed = Vector3.Dot(estVel, transform.forward);
             vSpeed = estVel.y;
         }
 
-        var v = new Vector3(0f, vSpeed, 0f);
         // Example: yawRate 2, fwdSpeed 10 and BankFactor 1 give -20, then clamped to ±MaxBank; the
         // target is 0 when not riding.
-        float tb = riding ? Mathf.Clamp(-yawRate * Mathf.Abs(fwdSpeed) * Plugin.BankFactor.Value, -Plugin.MaxBank.Value, +Plugin.MaxBank.Value) : 0f;
+        float targetBank = riding ? Mathf.Clamp(-yawRate * Mathf.Abs(fwdSpeed) * Plugin.BankFactor.Value, -Plugin.MaxBank.Value, +Plugin.MaxBank.Value) : 0f;
         // Example: vSpeed 3 with fwdSpeed 0 gives atan2(3, 3) = 45°, times 0.8 and negated, so
         // -36°. The floor of 3 keeps slow vertical climbs away from ±90°.
-        float tp = riding ? Mathf.Clamp(-Mathf.Atan2(v.y, Mathf.Max(3f, Mathf.Abs(fwdSpeed))) * Mathf.Rad2Deg * 0.8f, -Plugin.MaxPitch.Value, +Plugin.MaxPitch.Value) : 0f;
+        float targetPitch = riding ? Mathf.Clamp(-Mathf.Atan2(vSpeed, Mathf.Max(3f, Mathf.Abs(fwdSpeed))) * Mathf.Rad2Deg * 0.8f, -Plugin.MaxPitch.Value, +Plugin.MaxPitch.Value) : 0f;
 
         // Frame-rate independent smoothing; at dt = 1/60, k ≈ 0.095.
         float k = 1f - Mathf.Exp(-6f * dt);
-        bank = Mathf.Lerp(bank, tb, k);
-        pitch = Mathf.Lerp(pitch, tp, k);
+        bank = Mathf.Lerp(bank, targetBank, k);
+        pitch = Mathf.Lerp(pitch, targetPitch, k);
         // Snaps small leftovers to exactly zero once not riding, so the visual returns to
         // identity.
         if (!riding && Mathf.Abs(bank) < 0.05f && Mathf.Abs(pitch) < 0.05f) { bank = 0f; pitch = 0f; }
 
         // rotate around the broom offset so the rider stays on the broom
-        var lr = Quaternion.Euler(pitch, 0f, bank);
-        // pv - lr * pv keeps the BroomOffset point fixed while the rest turns about it; with no
-        // tilt the offset is zero.
-        var pv = Plugin.BroomOffset.Value;
-        visual.localRotation = lr;
-        visual.localPosition = pv - lr * pv;
+        var tilt = Quaternion.Euler(pitch, 0f, bank);
+        // pivot - tilt * pivot keeps the BroomOffset point fixed while the rest turns about it;
+        // with no tilt the offset is zero.
+        var pivot = Plugin.BroomOffset.Value;
+        visual.localRotation = tilt;
+        visual.localPosition = pivot - tilt * pivot;
 
         // Moving the broom under the visual makes it tilt with the rider; UpdateBroom sets its
         // local transform every frame anyway.
@@ -334,7 +333,7 @@ internal sealed class BroomVisual : MonoBehaviour
     }
 
     // bones[dedo][fal]: pelo avatar humanoide ou pelo nome
-    private Transform[][] Fingers(string side, bool left)
+    private Transform[][] Fingers(string side)
     {
         // Five fingers by three phalanges; the avatar name is built like "LeftIndexProximal", and
         // the fallback name like "RightHandPinky2", with Little mapped to Pinky and numbering from
@@ -348,9 +347,9 @@ internal sealed class BroomVisual : MonoBehaviour
                 Transform b = null;
                 if (anim && anim.isHuman)
                 {
-                    string f = left ? "Left" : "Right", nm = fingerNames[d],
+                    string nm = fingerNames[d],
                            p = ph == 0 ? "Proximal" : ph == 1 ? "Intermediate" : "Distal";
-                    if (System.Enum.TryParse<HumanBodyBones>(f + nm + p, out var hb))
+                    if (System.Enum.TryParse<HumanBodyBones>(side + nm + p, out var hb))
                         b = anim.GetBoneTransform(hb);
                 }
                 if (!b)
@@ -479,12 +478,12 @@ internal sealed class BroomVisual : MonoBehaviour
         // Picks whichever sign is closer to the current attach direction, avoiding a half-turn of
         // the hand; it is cached only at full blend, so it can still change during the mount
         // ease-in.
-        if (!wantSign.TryGetValue(hand, out float ws))
+        if (!wantSign.TryGetValue(hand, out float sign))
         {
-            ws = Vector3.Dot(attWorld, axis) >= 0f ? 1f : -1f;
-            if (w >= 0.99f) wantSign[hand] = ws;
+            sign = Vector3.Dot(attWorld, axis) >= 0f ? 1f : -1f;
+            if (w >= 0.99f) wantSign[hand] = sign;
         }
-        var shaftDir = axis * ws;
+        var shaftDir = axis * sign;
 
         var dev = Quaternion.FromToRotation(attWorld, shaftDir);
         var handFromAttach = dev * (hand.position - attach.position);
@@ -671,9 +670,9 @@ internal sealed class BroomVisual : MonoBehaviour
                 Broom.Toggle(player);
         }
 
-        if (Time.time >= next)
+        if (Time.time >= nextPoll)
         {
-            next = Time.time + 0.1f;
+            nextPoll = Time.time + 0.1f;
             var zdo = nview ? nview.GetZDO() : null;
             bool r = zdo != null && zdo.GetBool(Broom.ZdoKey);
             // A change of riding restarts the blend timer and clears the cached grip signs.
