@@ -315,8 +315,8 @@ namespace VassouraKvastur
             if (!icon)
             {
                 GameObject prefab = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(Plugin.ItemName) : null;
-                ItemDrop id = prefab ? prefab.GetComponent<ItemDrop>() : null;
-                if (id) icon = id.m_itemData.GetIcon();
+                ItemDrop itemDrop = prefab ? prefab.GetComponent<ItemDrop>() : null;
+                if (itemDrop) icon = itemDrop.m_itemData.GetIcon();
             }
             if (icon) h.m_mountIcon.overrideSprite = icon;
             // The bars show the companion's health and stamina from the saved state

@@ -206,7 +206,7 @@ namespace VassouraKvastur
     internal static class L
     {
         // key -> english, português
-        private static readonly Dictionary<string, string[]> T_ = new Dictionary<string, string[]>
+        private static readonly Dictionary<string, string[]> Texts = new Dictionary<string, string[]>
         {
             { "hover_busy", new[] { "Busy", "Ocupada" } },
             { "st_calm", new[] { "Calm", "Calma" } },
@@ -291,7 +291,7 @@ namespace VassouraKvastur
         {
             // An unknown key comes back as the key itself, so a typo shows on screen instead of
             // throwing.
-            if (!T_.TryGetValue(key, out string[] v)) return key;
+            if (!Texts.TryGetValue(key, out string[] v)) return key;
             // Index 0 is English and index 1 is Portuguese. An empty Portuguese text falls back to
             // English.
             string s = IsPT && !string.IsNullOrEmpty(v[1]) ? v[1] : v[0];
@@ -302,17 +302,17 @@ namespace VassouraKvastur
             return args == null || args.Length == 0 ? s : string.Format(CultureInfo.InvariantCulture, s, args);
         }
 
-        internal static string En(string key) => T_.TryGetValue(key, out string[] v) ? v[0] : key;
+        internal static string En(string key) => Texts.TryGetValue(key, out string[] v) ? v[0] : key;
         /// <summary>
         /// Unlike T, this returns the Portuguese text even when it is empty, with no English
         /// fallback.
         /// </summary>
-        internal static string Pt(string key) => T_.TryGetValue(key, out string[] v) ? v[1] : key;
+        internal static string Pt(string key) => Texts.TryGetValue(key, out string[] v) ? v[1] : key;
 
         // complains in the log if some line has no translation
         internal static void Check()
         {
-            foreach (KeyValuePair<string, string[]> kv in T_)
+            foreach (KeyValuePair<string, string[]> kv in Texts)
             {
                 // Flags any entry that does not have exactly two texts, or has an empty one,
                 // naming its key in the warning. It only logs and changes nothing, so T's
