@@ -592,11 +592,11 @@ namespace VassouraKvastur
                "Pose do jogo enquanto voa: attach_chair (sentado, padrão), attach_asksvin, attach_lox, attach_moose.");
 
           // entradas órfãs do cfg são descartadas, para o Save não regravá-las
-         System.Reflection.PropertyInfo orphaned = AccessTools.Property(typeof(ConfigFile), "OrphanedEntries");
+         PropertyInfo orphaned = AccessTools.Property(typeof(ConfigFile), "OrphanedEntries");
          // Reads ConfigFile's non-public OrphanedEntries through reflection. If the property isn't
          // found, or its value isn't that dictionary type, the step is silently skipped. Only the
          // main Config is cleaned, and only keys that none of the binds above claimed are dropped.
-         if (orphaned?.GetValue(Config, null) is System.Collections.Generic.Dictionary<ConfigDefinition, string> lost) lost.Clear();
+         if (orphaned?.GetValue(Config, null) is Dictionary<ConfigDefinition, string> lost) lost.Clear();
 
          // Restored before saving, so value changes made after Awake save the way the file was set
          // up to before.
@@ -611,17 +611,17 @@ namespace VassouraKvastur
          PrefabManager.OnVanillaPrefabsAvailable += AddItem;
          // Both tables go into this plugin's Jotunn localization. Their keys omit the "$" that
          // ItemToken and the description token carry on the item.
-         Jotunn.Entities.CustomLocalization loc = LocalizationManager.Instance.GetLocalization();
+         CustomLocalization loc = LocalizationManager.Instance.GetLocalization();
          // AddTranslation takes the language name by ref, so it must be held in a variable. The
          // same variable is reused for the second language.
          string idioma = "English"; // idioma principal dos tokens do item
-         loc.AddTranslation(ref idioma, new System.Collections.Generic.Dictionary<string, string>
+         loc.AddTranslation(ref idioma, new Dictionary<string, string>
          {
                    { "item_kvasturbroom", "Kvastur Broom" },
                    { "item_kvasturbroom_desc", "A broom imbued with spirits and magic." },
          });
          idioma = "Portuguese_Brazilian";
-         loc.AddTranslation(ref idioma, new System.Collections.Generic.Dictionary<string, string>
+         loc.AddTranslation(ref idioma, new Dictionary<string, string>
          {
                    { "item_kvasturbroom", "Vassoura Kvastur" },
                    { "item_kvasturbroom_desc", "Uma vassoura imbuída de espíritos e magia." },
@@ -629,12 +629,12 @@ namespace VassouraKvastur
       }
 
       // a receita vem da string do cfg: "Prefab:qtd, Prefab:qtd, ..."
-      internal static Jotunn.Configs.RequirementConfig[] ParseRecipe(string text)
+      internal static RequirementConfig[] ParseRecipe(string text)
       {
           // Splits on commas, then splits each part on a colon. For example, the default "Eitr:10,
           // TrophyKvastur:1, Ectoplasm:5" yields three requirements: Eitr 10, TrophyKvastur 1 and
           // Ectoplasm 5.
-          var list = new List<Jotunn.Configs.RequirementConfig>();
+          var list = new List<RequirementConfig>();
           // A null text becomes an empty string. Its single empty part is skipped, so null ends in
           // the default recipe.
           foreach (string parteRaw in (text ?? "").Split(','))
@@ -653,7 +653,7 @@ namespace VassouraKvastur
               { Log.LogWarning("Recipe: ignored \"" + parte + "\" (use Prefab:amount)."); continue; }
               // The arguments are the prefab name, the amount, 0 extra per upgrade level, and
               // recover set to true. The same prefab listed twice becomes two separate entries.
-              list.Add(new Jotunn.Configs.RequirementConfig(par[0].Trim(), q, 0, true));
+              list.Add(new RequirementConfig(par[0].Trim(), q, 0, true));
           }
           // Reached when every part was blank or rejected, as with "Wood, :3", or when the text
           // was empty.
@@ -680,7 +680,7 @@ namespace VassouraKvastur
          // estação e receita vêm do cfg (Recipe.Station, Recipe.Ingredients, Recipe.StationLevel)
          // referências de estação comuns: piece_magetable (Mesa Galdr), piece_workbench (Bancada),
          // forge (Forja), piece_artisanstation (Mesa do Artesão), blackforge (Forja Negra)
-         var cfg = new Jotunn.Configs.ItemConfig
+         var cfg = new ItemConfig
          {
                    Name = ItemToken,                                 // tokens do idioma, nunca literais
                    Description = "$item_kvasturbroom_desc",
@@ -712,7 +712,7 @@ namespace VassouraKvastur
          shared.m_durabilityDrain = 0;                              // não gasta durabilidade sozinha
          shared.m_canBeReparied = false;                            // não repara com arma de reparo nem na estação: ela se cura sozinha
          // Hands the finished item and its recipe config to Jotunn's ItemManager.
-         Jotunn.Managers.ItemManager.Instance.AddItem(broom);
+         ItemManager.Instance.AddItem(broom);
       }
    }
 
