@@ -440,8 +440,8 @@ internal sealed class BroomVisual : MonoBehaviour
         if (armL == null) return;
         RestoreBase();
 
-        // Blend weight that eases the pose in over 0.35 s after mounting.
-        float w = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(since / 0.35f));
+        // Blend weight that eases the pose in over the grab time (0.35 s) after mounting.
+        float w = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(since / Broom.GrabTime));
 
         Legs(w);
 
@@ -698,7 +698,7 @@ internal sealed class BroomVisual : MonoBehaviour
         if (riding)
         {
             broom.SetActive(true);
-            float t = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(since / 0.35f));
+            float t = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(since / Broom.GrabTime));
             broom.transform.localPosition = Vector3.Lerp(sweepStart, slot, t);
             broom.transform.localRotation = Quaternion.Euler(
                 Mathf.Lerp(-75f, -Plugin.BroomPitch.Value, t), 0f, 0f);
